@@ -37,7 +37,8 @@ namespace BraveVik.Renamer
                         Environment.Exit(0);
                     }
 
-                    var proccess = Process.GetProcessesByName(args[0]).FirstOrDefault();
+                    // A process name lacks the extension that the file suffix may carry.
+                    var proccess = Process.GetProcessesByName(args[0]).Concat(Process.GetProcessesByName(Path.GetFileNameWithoutExtension(args[0]))).FirstOrDefault();
                     if (proccess != null)
                     {
                         // The process must have exited before the copy, or its file may still be

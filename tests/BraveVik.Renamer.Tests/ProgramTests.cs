@@ -30,20 +30,22 @@ namespace BraveVik.Renamer.Tests
         [Fact]
         public void NameModeClosesSwapsAndRestarts()
         {
-            // Linux keeps 15 characters of a process name.
+            // Linux keeps 15 characters of a process name. The running app names itself without
+            // its file's extension, in its command line too, as a process is named on Windows.
             var name = "rn" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            var file = name + ".exe";
             var marker = In("marker");
             var newContent = "#!/bin/sh\ntouch '" + marker + "'\n";
-            WriteScript(name, "#!/bin/sh\nwhile :; do sleep 1; done\n");
-            WriteScript(name + ".new", newContent);
-            var looping = Process.Start(In(name));
+            WriteScript(file, "#!/bin/bash\nexec -a " + name + " bash -c 'printf " + name + " > /proc/$$/comm; while :; do sleep 1; done'\n");
+            WriteScript(file + ".new", newContent);
+            var looping = Process.Start(In(file));
             try
             {
-                var (code, output) = Run(name, name + ".new", "restart");
+                var (code, output) = Run(file, file + ".new", "restart");
 
                 Assert.True(looping.WaitForExit(5000));
-                Assert.Equal(newContent, File.ReadAllText(In(name)));
-                Assert.False(File.Exists(In(name + ".new")));
+                Assert.Equal(newContent, File.ReadAllText(In(file)));
+                Assert.False(File.Exists(In(file + ".new")));
                 Assert.Contains("Restarting !", output);
                 Assert.Contains("Finished !", output);
                 Assert.Equal(0, code);

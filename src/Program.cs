@@ -38,13 +38,13 @@ namespace BraveVik.Renamer
                     }
 
                     // A process name lacks the extension that the file suffix may carry.
-                    var proccess = Process.GetProcessesByName(args[0]).Concat(Process.GetProcessesByName(Path.GetFileNameWithoutExtension(args[0]))).FirstOrDefault();
-                    if (proccess != null)
+                    var process = Process.GetProcessesByName(args[0]).Concat(Process.GetProcessesByName(Path.GetFileNameWithoutExtension(args[0]))).FirstOrDefault();
+                    if (process != null)
                     {
                         // The process must have exited before the copy, or its file may still be
                         // locked.
-                        proccess.Kill();
-                        proccess.WaitForExit();
+                        process.Kill();
+                        process.WaitForExit();
                     }
 
                     // Overwrites the old file with the new copy. The new copy is deleted only
@@ -65,13 +65,13 @@ namespace BraveVik.Renamer
                     // A process ID of 0 skips closing any process.
                     if (pid != 0)
                     {
-                        var proccess = Process.GetProcesses().FirstOrDefault(o => o.Id == int.Parse(args[0]));
-                        if (proccess != null && !proccess.HasExited)
+                        var process = Process.GetProcesses().FirstOrDefault(o => o.Id == int.Parse(args[0]));
+                        if (process != null && !process.HasExited)
                         {
                             Console.WriteLine("Trying to close the Proccess...");
-                            proccess.Kill();
-                            proccess.WaitForExit();
-                            proccess.Dispose();
+                            process.Kill();
+                            process.WaitForExit();
+                            process.Dispose();
                         }
                     }
 

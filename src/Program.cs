@@ -25,15 +25,15 @@ namespace BraveVik.Renamer
                 {
                     // The leading "*" matches any file in the updater's own folder ending with the
                     // argument. Only the first match is used, and it is null when nothing matches.
-                    var source = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*" + args[0], SearchOption.TopDirectoryOnly).FirstOrDefault();
-                    var destination = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*" + args[1], SearchOption.TopDirectoryOnly).FirstOrDefault();
+                    var oldFile = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*" + args[0], SearchOption.TopDirectoryOnly).FirstOrDefault();
+                    var newFile = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*" + args[1], SearchOption.TopDirectoryOnly).FirstOrDefault();
 
                     // File.Exists returns false for null, so an unmatched pattern also ends here,
                     // with exit code 0 and no files changed.
-                    if (!File.Exists(source) || !File.Exists(destination))
+                    if (!File.Exists(oldFile) || !File.Exists(newFile))
                     {
                         Console.WriteLine("Files not found...");
-                        Console.WriteLine(source);
+                        Console.WriteLine(oldFile);
                         Environment.Exit(0);
                     }
 
@@ -49,13 +49,13 @@ namespace BraveVik.Renamer
 
                     // Overwrites the old file with the new copy. The new copy is deleted only
                     // after the copy succeeds.
-                    File.Copy(destination, source, true);
-                    File.Delete(destination);
+                    File.Copy(newFile, oldFile, true);
+                    File.Delete(newFile);
 
                     if (args.Length >= 3 && args[2].ToLower() == "restart")
                     {
                         Console.WriteLine("Restarting !");
-                        Process.Start(source)?.Dispose();
+                        Process.Start(oldFile)?.Dispose();
                     }
 
                     Console.WriteLine("Finished !");
@@ -75,24 +75,24 @@ namespace BraveVik.Renamer
                         }
                     }
 
-                    var source = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*" + args[1], SearchOption.TopDirectoryOnly).FirstOrDefault();
-                    var destination = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*" + args[2], SearchOption.TopDirectoryOnly).FirstOrDefault();
+                    var oldFile = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*" + args[1], SearchOption.TopDirectoryOnly).FirstOrDefault();
+                    var newFile = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*" + args[2], SearchOption.TopDirectoryOnly).FirstOrDefault();
 
 
-                    if (!File.Exists(source) || !File.Exists(destination))
+                    if (!File.Exists(oldFile) || !File.Exists(newFile))
                     {
                         Console.WriteLine("Files not found...");
-                        Console.WriteLine(source);
+                        Console.WriteLine(oldFile);
                         Environment.Exit(0);
                     }
 
-                    File.Copy(destination, source, true);
-                    File.Delete(destination);
+                    File.Copy(newFile, oldFile, true);
+                    File.Delete(newFile);
 
                     if (args.Length >= 4 && args[3].ToLower() == "restart")
                     {
                         Console.WriteLine("Restarting !");
-                        Process.Start(source)?.Dispose();
+                        Process.Start(oldFile)?.Dispose();
                     }
 
                     Console.WriteLine("Finished !");

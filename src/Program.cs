@@ -65,7 +65,7 @@ namespace BraveVik.Renamer
                     // A process ID of 0 skips closing any process.
                     if (pid != 0)
                     {
-                        var process = Process.GetProcesses().FirstOrDefault(o => o.Id == int.Parse(args[0]));
+                        var process = Process.GetProcesses().FirstOrDefault(o => o.Id == pid);
                         if (process != null && !process.HasExited)
                         {
                             Console.WriteLine("Trying to close the Proccess...");

@@ -38,7 +38,7 @@ namespace BraveVik.Renamer
                     }
 
                     // A process name lacks the extension that the file suffix may carry.
-                    var process = Process.GetProcessesByName(args[0]).Concat(Process.GetProcessesByName(Path.GetFileNameWithoutExtension(args[0]))).FirstOrDefault();
+                    var process = Process.GetProcessesByName(args[0]).FirstOrDefault() ?? Process.GetProcessesByName(Path.GetFileNameWithoutExtension(args[0])).FirstOrDefault();
                     if (process != null)
                     {
                         // The process must have exited before the copy, or its file may still be
